@@ -1,0 +1,7 @@
+// Stand-in for the game's tier-weighted drop table.
+namespace RoR2
+{
+    public class BasicPickupDropTable : PickupDropTable
+    {
+    }
+}

@@ -1,0 +1,17 @@
+// Stand-in for the game's spawn request: what to spawn, where, with which random generator.
+namespace RoR2
+{
+    public class DirectorSpawnRequest
+    {
+        public SpawnCard spawnCard;
+        public DirectorPlacementRule placementRule;
+        public Rng rng;
+
+        public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Rng rng)
+        {
+            this.spawnCard = spawnCard;
+            this.placementRule = placementRule;
+            this.rng = rng;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in for the game's drop table with a listed pool.
+namespace RoR2
+{
+    public class ExplicitPickupDropTable : PickupDropTable
+    {
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for the game's item tags.
+namespace RoR2
+{
+    public enum ItemTag
+    {
+        Any,
+        WorldUnique,
+        IgnoreForDropList
+    }
+}

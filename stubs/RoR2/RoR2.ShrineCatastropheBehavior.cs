@@ -1,0 +1,17 @@
+// Stand-in for the Shrine of Descent, which starts a major catastrophe when used.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace RoR2
+{
+    public class ShrineCatastropheBehavior : MonoBehaviour
+    {
+        public bool activated;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ActivateMajorCatastrophe()
+        {
+            activated = true;
+        }
+    }
+}
