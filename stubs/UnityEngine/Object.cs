@@ -21,6 +21,8 @@ namespace UnityEngine
         // Every live object, in creation order.
         internal static readonly List<Object> Live = new();
         private static readonly Dictionary<(Type, string), MethodInfo> LifecycleMethods = new();
+        private static readonly MethodInfo MemberwiseCloneMethod =
+            typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         private string objectName = "";
         internal bool destroyed;
 
@@ -355,10 +357,21 @@ namespace UnityEngine
                         newList.Add(RemapValue(item, map));
                     }
                     return newList;
+                case IEnumerable collection when value.GetType().IsGenericType
+                                                 && value.GetType().Namespace == "System.Collections.Generic":
+                    // Other lists, dictionaries and sets are copied too, so a clone does not share them.
+                    return Activator.CreateInstance(value.GetType(), collection);
                 default:
-                    if (IsGameStruct(value.GetType()))
+                    var type = value.GetType();
+                    if (IsGameStruct(type) || (type.IsClass && !typeof(Delegate).IsAssignableFrom(type)
+                                               && type.Assembly != typeof(Object).Assembly && type.Assembly != typeof(object).Assembly))
                     {
-                        foreach (var f in value.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                        // A game-defined struct or plain class is copied field by field.
+                        if (type.IsClass)
+                        {
+                            value = MemberwiseCloneMethod.Invoke(value, null);
+                        }
+                        foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                         {
                             f.SetValue(value, RemapValue(f.GetValue(value), map));
                         }
