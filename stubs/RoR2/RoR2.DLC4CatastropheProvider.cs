@@ -16,6 +16,9 @@ namespace RoR2
         // Carries a DLC4LesserCatastropheController [driver-facing].
         public GameObject lesserCatastrophePrefab;
 
+        // The major catastrophe's object [driver-facing]; with none, no major catastrophe starts.
+        public GameObject majorCatastrophePrefab;
+
         // The two weights as HandleCatastrophesServer read them [driver-facing].
         public float lastBaseWeight;
         public float lastPageWeight;
@@ -34,8 +37,9 @@ namespace RoR2
         {
             lastBaseWeight = majorCatastropheBaseWeight;
             lastPageWeight = additionalWeightPerExtraPage;
-            if (shouldDoMajorCatastrophe)
+            if (shouldDoMajorCatastrophe && majorCatastrophePrefab)
             {
+                Instantiate(majorCatastrophePrefab, teleporter.transform.position, Quaternion.identity);
                 HasSpawnedMajorCatastrophe = true;
             }
         }
