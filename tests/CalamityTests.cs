@@ -49,11 +49,11 @@ public class CalamityTests
         CatastropheEffect[] started = Run(provider, new LesserCatastropheState());
         Assert.Equal(3, started.Take(3).Distinct().Count());
         Assert.Equal(4, started.Length);
-        Assert.DoesNotContain(effects[1], started);
+        Assert.DoesNotContain(started, e => e.weight == 0f);
 
-        (provider, effects) = Provider(1, (1000f, false), (0.001f, false));
+        (provider, _) = Provider(1, (1000f, false), (0.001f, false));
         Random.InitState(7);
-        Assert.Equal(new[] { effects[0] }, Run(provider, new LesserCatastropheState()));
+        Assert.Equal(new[] { 1000f }, Run(provider, new LesserCatastropheState()).Select(e => e.weight));
     }
 
     [Fact]
