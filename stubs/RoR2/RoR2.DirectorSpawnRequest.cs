@@ -5,13 +5,11 @@ namespace RoR2
     {
         public SpawnCard spawnCard;
         public DirectorPlacementRule placementRule;
-        public Rng rng;
 
         public DirectorSpawnRequest(SpawnCard spawnCard, DirectorPlacementRule placementRule, Rng rng)
         {
             this.spawnCard = spawnCard;
             this.placementRule = placementRule;
-            this.rng = rng;
         }
     }
 }

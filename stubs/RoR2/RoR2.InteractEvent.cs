@@ -5,12 +5,10 @@ namespace RoR2
     {
         // [driver-facing]
         public int invokeCount;
-        public Interactor lastInteractor;
 
         public void Invoke(Interactor interactor)
         {
             invokeCount++;
-            lastInteractor = interactor;
         }
     }
 }

@@ -3,7 +3,6 @@ namespace RoR2
 {
     public enum ItemTag
     {
-        Any,
         WorldUnique,
         IgnoreForDropList
     }

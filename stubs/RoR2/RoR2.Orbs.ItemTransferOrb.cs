@@ -20,11 +20,9 @@ namespace RoR2.Orbs
 
         private static readonly List<ItemTransferOrb> inFlight = new List<ItemTransferOrb>();
 
-        public Vector3 origin;
         public Inventory inventoryToGrantTo;
         public ItemIndex itemIndex;
         public int permanentCount;
-        public bool isPickup;
         public float arrivalTime;
         public Action<ItemTransferOrb> onArrivalBehavior;
 
@@ -32,11 +30,9 @@ namespace RoR2.Orbs
         {
             var orb = new ItemTransferOrb
             {
-                origin = args.origin,
                 inventoryToGrantTo = args.inventoryToGrantTo,
                 itemIndex = args.itemIndex,
                 permanentCount = args.permanentCount,
-                isPickup = args.isPickup,
                 arrivalTime = Time.fixedTime + args.travelDuration,
                 onArrivalBehavior = args.onArrivalBehavior ?? DefaultOnArrivalBehavior
             };

@@ -7,7 +7,6 @@ namespace RoR2
     public class PickupDropletController : MonoBehaviour
     {
         public GenericPickupController.CreatePickupInfo createPickupInfo;
-        public Vector3 velocity;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
@@ -17,7 +16,6 @@ namespace RoR2
             droplet.transform.position = position;
             PickupDropletController controller = droplet.AddComponent<PickupDropletController>();
             controller.createPickupInfo = pickupInfo;
-            controller.velocity = velocity;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -14,8 +14,6 @@ namespace RoR2
             this.value = value < 0 ? -1 : value;
         }
 
-        public bool isValid => PickupCatalog.GetPickupDef(this) != null;
-
         public ItemIndex itemIndex => PickupCatalog.GetPickupDef(this)?.itemIndex ?? ItemIndex.None;
 
         public bool Equals(PickupIndex other) => value == other.value;

@@ -8,9 +8,6 @@ namespace RoR2
     {
         public struct ItemTakenOrb
         {
-            public Vector3 origin;
-            public GameObject target;
-            public ItemIndex itemIndex;
         }
 
         // Every item-taken orb created [driver-facing].
@@ -20,7 +17,7 @@ namespace RoR2
 
         public static void CreateItemTakenOrb(Vector3 effectOrigin, GameObject targetObject, ItemIndex itemIndex)
         {
-            itemTakenOrbs.Add(new ItemTakenOrb { origin = effectOrigin, target = targetObject, itemIndex = itemIndex });
+            itemTakenOrbs.Add(new ItemTakenOrb());
         }
     }
 }

@@ -19,7 +19,6 @@ namespace RoR2
         public List<PickupIndex> availableBossDropList = new List<PickupIndex>();
         public List<PickupIndex> availableLunarItemDropList = new List<PickupIndex>();
         public List<PickupIndex> availableCursedTierDropList = new List<PickupIndex>();
-        public int stageClearCount;
 
         // Seeds the treasure generator from UnityEngine.Random and fills the drop lists from the
         // item catalog by tier.
@@ -68,7 +67,6 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void AdvanceStage()
         {
-            stageClearCount++;
         }
     }
 }

@@ -6,12 +6,9 @@ namespace RoR2
 {
     public class ShrineCatastropheBehavior : MonoBehaviour
     {
-        public bool activated;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ActivateMajorCatastrophe()
         {
-            activated = true;
         }
     }
 }

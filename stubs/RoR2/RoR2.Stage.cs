@@ -1,16 +1,10 @@
-// Stand-in for the game's stage object, which holds the game-over timer.
-using System.Collections.Generic;
-
+// Stand-in for the game's stage object, whose game-over timer the plug-in resets.
 namespace RoR2
 {
     public static class Stage
     {
-        // Every value the game-over timer was reset to [driver-facing].
-        public static readonly List<float> gameOverTimerResets = new List<float>();
-
         public static void ResetGameOverTimer(float seconds)
         {
-            gameOverTimerResets.Add(seconds);
         }
     }
 }

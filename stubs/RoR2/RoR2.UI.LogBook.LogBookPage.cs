@@ -7,8 +7,6 @@ namespace RoR2.UI.LogBook
     public class LogBookPage : MonoBehaviour
     {
         public Image asyncIconImage;
-        public Entry entry;
-        public EntryStatus status;
 
         private void Awake()
         {
@@ -25,8 +23,6 @@ namespace RoR2.UI.LogBook
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetEntry(EntryStatus status, Entry entry)
         {
-            this.status = status;
-            this.entry = entry;
         }
     }
 }

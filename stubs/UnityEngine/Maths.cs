@@ -12,11 +12,7 @@ namespace UnityEngine
 
         public static float Cos(float f) => (float)Math.Cos(f);
 
-        public static float Sqrt(float f) => (float)Math.Sqrt(f);
-
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
-
-        public static float Abs(float f) => Math.Abs(f);
 
         public static float Min(float a, float b) => a < b ? a : b;
 
@@ -34,20 +30,11 @@ namespace UnityEngine
 
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
 
-        public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-
         public static float SmoothStep(float from, float to, float t)
         {
             t = Clamp01(t);
             t = -2f * t * t * t + 3f * t * t;
             return to * t + from * (1f - t);
-        }
-
-        public static bool Approximately(float a, float b)
-        {
-            return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
         }
     }
 
@@ -61,8 +48,6 @@ namespace UnityEngine
             this.x = x;
             this.y = y;
         }
-
-        public static Vector2 zero => new(0f, 0f);
 
         public static Vector2 one => new(1f, 1f);
 
@@ -80,23 +65,7 @@ namespace UnityEngine
 
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
 
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
-
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-
-        public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-
-        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-        public override bool Equals(object other) => other is Vector2 v && x == v.x && y == v.y;
-
-        public override int GetHashCode() => HashCode.Combine(x, y);
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -120,13 +89,9 @@ namespace UnityEngine
 
         public static Vector3 down => new(0f, -1f, 0f);
 
-        public static Vector3 left => new(-1f, 0f, 0f);
-
         public static Vector3 right => new(1f, 0f, 0f);
 
         public static Vector3 forward => new(0f, 0f, 1f);
-
-        public static Vector3 back => new(0f, 0f, -1f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
 
@@ -141,16 +106,12 @@ namespace UnityEngine
             }
         }
 
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
         public static Vector3 Cross(Vector3 a, Vector3 b)
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
-
-        public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => a + (b - a) * Mathf.Clamp01(t);
 
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
@@ -164,11 +125,7 @@ namespace UnityEngine
 
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
 
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
-
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
 
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
 
@@ -214,44 +171,6 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
 
-        public static Quaternion LookRotation(Vector3 forward)
-        {
-            var f = forward.normalized;
-            if (f == Vector3.zero)
-            {
-                return identity;
-            }
-            var r = Vector3.Cross(Vector3.up, f);
-            if (r.sqrMagnitude < 1e-10f)
-            {
-                r = Vector3.Cross(Vector3.forward, f);
-            }
-            r = r.normalized;
-            var u = Vector3.Cross(f, r);
-            // Rotation matrix with columns r, u, f.
-            float m00 = r.x, m01 = u.x, m02 = f.x;
-            float m10 = r.y, m11 = u.y, m12 = f.y;
-            float m20 = r.z, m21 = u.z, m22 = f.z;
-            float trace = m00 + m11 + m22;
-            if (trace > 0f)
-            {
-                float s = Mathf.Sqrt(trace + 1f) * 2f;
-                return new Quaternion((m21 - m12) / s, (m02 - m20) / s, (m10 - m01) / s, 0.25f * s);
-            }
-            if (m00 > m11 && m00 > m22)
-            {
-                float s = Mathf.Sqrt(1f + m00 - m11 - m22) * 2f;
-                return new Quaternion(0.25f * s, (m01 + m10) / s, (m02 + m20) / s, (m21 - m12) / s);
-            }
-            if (m11 > m22)
-            {
-                float s = Mathf.Sqrt(1f + m11 - m00 - m22) * 2f;
-                return new Quaternion((m01 + m10) / s, 0.25f * s, (m12 + m21) / s, (m02 - m20) / s);
-            }
-            float t = Mathf.Sqrt(1f + m22 - m00 - m11) * 2f;
-            return new Quaternion((m02 + m20) / t, (m12 + m21) / t, 0.25f * t, (m10 - m01) / t);
-        }
-
         internal static Quaternion Inverse(Quaternion q)
         {
             float n = q.x * q.x + q.y * q.y + q.z * q.z + q.w * q.w;
@@ -272,11 +191,6 @@ namespace UnityEngine
             var u = new Vector3(q.x, q.y, q.z);
             var t = Vector3.Cross(u, v) * 2f;
             return v + t * q.w + Vector3.Cross(u, t);
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
         }
     }
 
@@ -300,11 +214,6 @@ namespace UnityEngine
         }
 
         public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
-        }
     }
 
     public struct Color32
@@ -328,8 +237,6 @@ namespace UnityEngine
             return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t),
                 (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
         }
-
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public struct Rect

@@ -64,8 +64,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
 
-        public override string ToString() => name + " (" + GetType().FullName + ")";
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Clone(original, null, true, false, default, default);
@@ -120,11 +118,6 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return Live.OfType<T>().Where(IsFindable).ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            return Live.OfType<T>().FirstOrDefault(IsFindable);
         }
 
         private static bool IsFindable(Object o)
@@ -480,8 +473,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T GetComponentInParent<T>() => (T)(object)GetComponentInParent(typeof(T));
-
         private IEnumerable<Component> InChildren(bool includeInactive)
         {
             if (!includeInactive && !activeInHierarchy)
@@ -570,21 +561,9 @@ namespace UnityEngine
 
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
-        public Component GetComponentInChildren(Type type) => gameObject.GetComponentInChildren(type);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive) => gameObject.GetComponentInChildren(type, includeInactive);
-
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
-        public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
-
-        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -619,14 +598,6 @@ namespace UnityEngine
             Coroutine.Running.Add(c);
             c.Step();
             return c;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine is not null && ReferenceEquals(routine.owner, this))
-            {
-                routine.Stop();
-            }
         }
 
         public void StopAllCoroutines()
@@ -681,24 +652,7 @@ namespace UnityEngine
 
         public Vector3 up => rotation * Vector3.up;
 
-        public Vector3 right => rotation * Vector3.right;
-
         public Transform GetChild(int index) => children[index];
-
-        // Finds a child by name, or by a "a/b" path of names.
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                t = t.children.FirstOrDefault(c => c.name == part);
-                if (t is null)
-                {
-                    return null;
-                }
-            }
-            return t;
-        }
 
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 

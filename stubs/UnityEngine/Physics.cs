@@ -6,8 +6,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
 
         public Vector3 normal { get; set; }
-
-        public float distance { get; set; }
     }
 
     public static class Physics

@@ -12,8 +12,6 @@ namespace UnityEngine
             return maxExclusive > minInclusive ? generator.Next(minInclusive, maxExclusive) : minInclusive;
         }
 
-        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
-
         public static void InitState(int seed) => generator = new System.Random(seed);
     }
 }

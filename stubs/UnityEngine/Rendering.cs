@@ -75,8 +75,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         public Material sharedMaterial { get; set; }
-
-        public bool enabled { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer
@@ -96,7 +94,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> properties = new();
-        private readonly HashSet<string> keywords = new();
 
         public Material(Shader shader)
         {
@@ -108,7 +105,6 @@ namespace UnityEngine
             shader = source.shader;
             name = source.name;
             properties = new Dictionary<string, object>(source.properties);
-            keywords = new HashSet<string>(source.keywords);
         }
 
         public Shader shader { get; }
@@ -127,15 +123,11 @@ namespace UnityEngine
 
         public void SetColor(string propertyName, Color value) => properties[propertyName] = value;
 
-        public Color GetColor(string propertyName) => properties.GetValueOrDefault(propertyName) is Color c ? c : default;
-
         public void SetFloat(string propertyName, float value) => properties[propertyName] = value;
 
-        public float GetFloat(string propertyName) => properties.GetValueOrDefault(propertyName) is float f ? f : 0f;
-
-        public void EnableKeyword(string keyword) => keywords.Add(keyword);
-
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+        public void EnableKeyword(string keyword)
+        {
+        }
     }
 
     public static class Resources
@@ -156,7 +148,5 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static T Load<T>(string path) where T : Object => null;
     }
 }

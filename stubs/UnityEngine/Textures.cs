@@ -21,9 +21,7 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear
     }
 
     public class Texture : Object
@@ -152,16 +150,13 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        private Sprite(Texture2D texture, Rect rect)
+        private Sprite(Texture2D texture)
         {
             this.texture = texture;
-            this.rect = rect;
         }
 
         public Texture2D texture { get; }
 
-        public Rect rect { get; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new(texture, rect);
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new(texture);
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
 
         public static float time => fixedTime;
 
-        public static float deltaTime => fixedDeltaTime;
-
         public static void FixedStep()
         {
             fixedTime += fixedDeltaTime;
