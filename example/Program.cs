@@ -1,3 +1,4 @@
+// The start: the loader's part and the game's start-up (Start.Run), then the Hexes the item catalog holds.
 using System;
 using System.Linq;
 using RoR2;
