@@ -51,7 +51,7 @@ public class CalamityTests
         Assert.Equal(4, started.Length);
         Assert.DoesNotContain(started, e => e.weight == 0f);
 
-        (provider, _) = Provider(1, (1000f, false), (0.001f, false));
+        (provider, _) = Provider(1, (0.001f, false), (1000f, false));
         Random.InitState(7);
         Assert.Equal(new[] { 1000f }, Run(provider, new LesserCatastropheState()).Select(e => e.weight));
     }

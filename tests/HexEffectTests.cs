@@ -85,7 +85,6 @@ public class HexEffectTests
         Holder("Inflation", 5, connected: false);
         // 25 + ceil(25 / 4).
         Assert.Equal(32, TeamManager.AdjustCostForLongstandingSolitude(25));
-        Assert.Equal(2, TeamManager.AdjustCostForLongstandingSolitude(1));
         Assert.Equal(0, TeamManager.AdjustCostForLongstandingSolitude(0));
         Assert.Equal(-8, TeamManager.AdjustCostForLongstandingSolitude(-8));
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's spawn card of interactables; spawns like any spawn card.
+// Stand-in for the game's spawn card of interactables: its own Spawn places the prefab.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -9,7 +9,7 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override GameObject Spawn(Vector3 position, Quaternion rotation, DirectorSpawnRequest directorSpawnRequest)
         {
-            return base.Spawn(position, rotation, directorSpawnRequest);
+            return prefab ? Instantiate(prefab, position, rotation) : null;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace RoR2
         public string descriptionToken;
         public string loreToken;
         public Sprite pickupIconSprite;
-        public bool canRemove = true;
+        public bool canRemove;
         public ItemTag[] tags;
         public GameObject pickupModelPrefab;
 

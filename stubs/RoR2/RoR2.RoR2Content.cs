@@ -55,6 +55,7 @@ namespace RoR2
                 ItemDef def = ScriptableObject.CreateInstance<ItemDef>();
                 def.name = name;
                 def.deprecatedTier = tier;
+                def.canRemove = true;
                 return def;
             }
         }

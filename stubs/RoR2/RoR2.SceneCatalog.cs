@@ -6,7 +6,7 @@ namespace RoR2
 {
     public static class SceneCatalog
     {
-        private static readonly string[] sceneNames = { "ultima", "soul1", "sad1", "surv2", "bazaar", "computationalexchange" };
+        private static readonly string[] sceneNames = { "ultima" };
         private static readonly Dictionary<string, SceneDef> sceneDefs = new Dictionary<string, SceneDef>();
 
         public static SceneDef FindSceneDef(string name)
