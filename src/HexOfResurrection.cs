@@ -163,8 +163,9 @@ internal static class HexOfResurrection
         {
             return;
         }
-        // A member spawned by a replay starts at full health. RestoreFullHealth also marks it
-        // revived, so it gets no revive of its own.
+        // A member spawned by a replay starts at full health. Its rewards were never paid, so the
+        // revived mark that RestoreFullHealth sets is dropped; the replayed phase gives it no
+        // revive of its own.
         if (__instance == replayingGroup)
         {
             Component body = getBody.Invoke(__0, null) as Component;
@@ -174,6 +175,7 @@ internal static class HexOfResurrection
                 if (body_health != null && body_health)
                 {
                     RestoreFullHealth(body_health);
+                    Revived.Remove(body_health);
                     return;
                 }
             }

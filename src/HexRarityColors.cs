@@ -292,15 +292,15 @@ internal static class HexRarityColors
     }
 
     /// <summary>
-    /// T is the colour enum type found at install, so the boxed value casts back directly. Items
-    /// with no rarity keep the game's value.
+    /// T is the colour enum type found at install, so the boxed value casts back directly; the dark
+    /// getter gets the dark variant of the same colour. Items with no rarity keep the game's value.
     /// </summary>
-    private static void ApplyColor<T>(ScriptableObject __instance, ref T __result)
+    private static void ApplyColor<T>(ScriptableObject __instance, ref T __result, MethodBase __originalMethod)
     {
         var result = __instance!.name == "WeightedHexDropsReincarnation"
             ? reincarnationColor : GetRarityColor(__instance!);
         if (result != null)
-            __result = (T)result;
+            __result = __originalMethod.Name == "get_darkColorIndex" ? (T)Enum.Parse(typeof(T), result + "Dark") : (T)result;
     }
 
     private static object? GetRarityColor(ScriptableObject item)

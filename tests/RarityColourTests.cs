@@ -41,11 +41,11 @@ public class RarityColourTests
         Game.NewRun();
         ItemDef Def(string name) => ItemCatalog.GetItemDef(Game.Item(name));
         Assert.Equal(ColorIndex.Tier1Item, Def("HexHaunting").colorIndex);
-        Assert.Equal(ColorIndex.Tier1Item, Def("WeightedHexCreep").darkColorIndex);
-        Assert.Equal(ColorIndex.Tier3Item, Def("Blindness").darkColorIndex);
+        Assert.Equal(ColorIndex.Tier1ItemDark, Def("WeightedHexCreep").darkColorIndex);
+        Assert.Equal(ColorIndex.Tier3ItemDark, Def("Blindness").darkColorIndex);
         Assert.Equal(ColorIndex.Tier3Item, Def("WeightedHexResurrection").colorIndex);
         Assert.Equal(ColorIndex.BossItem, Def("WeightedHexDropsReincarnation").colorIndex);
-        Assert.Equal(ColorIndex.BossItem, Def("WeightedHexDropsReincarnation").darkColorIndex);
+        Assert.Equal(ColorIndex.BossItemDark, Def("WeightedHexDropsReincarnation").darkColorIndex);
         Assert.Equal(ColorIndex.None, Def("WeightedHexMisfire").colorIndex);
         Assert.Equal(ColorIndex.Tier2Item, Def("UncommonA").colorIndex);
     }

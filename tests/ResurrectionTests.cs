@@ -101,9 +101,17 @@ public class ResurrectionTests
         Assert.False(Kill(last));
         Object.Destroy(other.victimMaster.gameObject);
         SpawnCard card = ScriptableObject.CreateInstance<SpawnCard>();
-        card.prefab = Enemy().victimMaster.gameObject;
+        DamageReport prefab = Enemy();
+        prefab.victimMaster.bodyPrefab = prefab.victimBody.gameObject;
+        card.prefab = prefab.victimMaster.gameObject;
         phase.GetComponent<ScriptedCombatEncounter>().spawns = new[] { card, card };
         Assert.False(Kill(last));
         Assert.Equal(3, squad.memberCount);
+        // A replayed member starts at full health, gets no revive and is paid its rewards when slain.
+        CharacterBody member = System.Array.Find(Object.FindObjectsOfType<CharacterBody>(), body => body != last.victimBody && body.master && squad.ContainsMember(body.master));
+        DamageReport replayed = new DamageReport { victim = member.GetComponent<HealthComponent>(), victimBody = member, victimMaster = member.master, victimTeamIndex = TeamIndex.Monster };
+        Assert.Equal(50f, replayed.victim.health);
+        Assert.False(Kill(replayed));
+        Assert.Equal(1, member.GetComponent<DeathRewards>().rewardCount);
     }
 }

@@ -7,6 +7,9 @@ namespace RoR2
         Tier1Item,
         Tier2Item,
         Tier3Item,
-        BossItem
+        BossItem,
+        Tier1ItemDark,
+        Tier3ItemDark,
+        BossItemDark
     }
 }
