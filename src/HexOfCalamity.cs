@@ -60,15 +60,15 @@ internal static class HexOfCalamity
 
         // The Unity bool check also catches a destroyed instance. Extra catastrophes are spawned
         // only when no live lesser instance exists.
-        if (instance.GetValue(__instance) is not GameObject main || !main)
+        if (instance.GetValue(__instance) is not GameObject existing || !existing)
             spawn.Invoke(__instance, [count, false]);
 
         // Only the first selection per controller is kept. A later call for the same controller
         // never overwrites its Count or Major.
         if (instance.GetValue(__instance) is GameObject lesser && lesser &&
-            lesser.GetComponent(controller) is Component main2 &&
-            !Selections.TryGetValue(main2, out _))
-            Selections.Add(main2, new()
+            lesser.GetComponent(controller) is Component lesserController &&
+            !Selections.TryGetValue(lesserController, out _))
+            Selections.Add(lesserController, new()
             {
                 Count = count,
                 Major = __0?.GetType().Namespace == "EntityStates.TeleporterCatastrophe.DLC4.Teleporter"
@@ -99,7 +99,7 @@ internal static class HexOfCalamity
             return false;
 
         List<(object Effect, float Weight)> pool = [];
-        object queue2 = queue.GetValue(__instance);
+        object queuedEffects = queue.GetValue(__instance);
         for (int i = 0; i < selection.Count; i++)
         {
             // Draws without replacement, refilling once the pool is exhausted. With 3 valid
@@ -118,7 +118,7 @@ internal static class HexOfCalamity
                 if (t < 0)
                     break;
             }
-            enqueue.Invoke(queue2, [pool[chosen].Effect]);
+            enqueue.Invoke(queuedEffects, [pool[chosen].Effect]);
             pool.RemoveAt(chosen);
         }
 

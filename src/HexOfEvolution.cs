@@ -185,10 +185,10 @@ internal static class HexOfEvolution
         var prefab = card ? cardPrefab.GetValue(card) as GameObject : null;
         var master = prefab ? prefab.GetComponent(masterType) : null;
         var body = master ? bodyPrefab.GetValue(master) as GameObject : null;
-        bool interactableBoss = body && HexOfResurrection.IsMajorBoss(body.name);
+        bool majorBoss = body && HexOfResurrection.IsMajorBoss(body.name);
         bool miniboss = (trigger && Equals(bossDirector.GetValue(trigger), director)) ||
             (body && body.name.StartsWith("SuperRoboBallBoss", StringComparison.Ordinal));
-        return SelectElite(interactableBoss, miniboss);
+        return SelectElite(majorBoss, miniboss);
     }
 
     private static ScriptableObject SelectElite(bool major, bool miniboss)
@@ -198,7 +198,7 @@ internal static class HexOfEvolution
         if (stacks <= 0) return null;
         // Chance by stacks: 1 gives 0.30, 2 gives 0.44 and 3 gives 0.552, nearing 1 as stacks
         // grow.
-        double chance = 1.0 - (0.7 * Math.Pow(0.8, (double)(stacks - 1)));
+        double chance = 1.0 - (0.7 * Math.Pow(0.8, stacks - 1));
         // Major bosses roll a flat 0.1, minibosses half the stack chance and everything else the
         // full chance.
         if (UnityEngine.Random.value >= (major ? 0.1 : miniboss ? chance * 0.5 : chance)) return null;

@@ -119,8 +119,8 @@ internal static class HexOfImpersonation
         descriptorType = AccessTools.Field(sourceType, "objectiveType");
         trackerSource = AccessTools.Field(tracker, "sourceDescriptor");
         // Tracker classes reused for the countdown rows.
-        trackerType = display.GetNestedType("FinishTeleporterObjectiveTracker", System.Reflection.BindingFlags.NonPublic);
-        disorientationTracker = display.GetNestedType("DefeatSolusWing", System.Reflection.BindingFlags.NonPublic);
+        trackerType = display.GetNestedType("FinishTeleporterObjectiveTracker", BindingFlags.NonPublic);
+        disorientationTracker = display.GetNestedType("DefeatSolusWing", BindingFlags.NonPublic);
 
         var harmony = new Harmony("obnozo.weightedhexdrops.impersonation");
         harmony.Patch(AccessTools.Method(directorCore, "TrySpawnObject", new[] { request }),
@@ -232,13 +232,13 @@ internal static class HexOfImpersonation
         {
             // Range excludes int.MaxValue, so seeds run from 1 to int.MaxValue - 1. The same
             // generator serves both attempts.
-            object clone = makeRng.Invoke(new object[] { (ulong)UnityEngine.Random.Range(1, int.MaxValue) });
-            createClone.Invoke(null, new[] { owner, clone });
+            object rng = makeRng.Invoke(new object[] { (ulong)UnityEngine.Random.Range(1, int.MaxValue) });
+            createClone.Invoke(null, new[] { owner, rng });
             if (!cloneSpawned)
             {
                 // The second attempt skips the 8-unit node check and places the clone directly.
                 useDirectPlacement = true;
-                createClone.Invoke(null, new[] { owner, clone });
+                createClone.Invoke(null, new[] { owner, rng });
             }
             return cloneSpawned;
         }
@@ -289,9 +289,8 @@ internal static class HexOfImpersonation
     private static void AddObjective(Component __0, IList __1)
     {
         if (!__0) return;
-        Timer unused;
         // The timer exists once a tick has seen this master hold the hex.
-        if (Timers.TryGetValue(__0, out unused)) AddObjectiveRow(__0, __1, trackerType);
+        if (Timers.TryGetValue(__0, out _)) AddObjectiveRow(__0, __1, trackerType);
         if (HexOfDisorientation.Countdown(__0) != null) AddObjectiveRow(__0, __1, disorientationTracker);
     }
 

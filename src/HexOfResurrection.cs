@@ -18,8 +18,8 @@ internal static class HexOfResurrection
     /// Set only while ForceSpawn runs, so members added during a replay can be told apart.
     /// </summary>
     private static Component replayingGroup;
-    private static System.Type deathRewardsType;
-    private static System.Type encounterType;
+    private static Type deathRewardsType;
+    private static Type encounterType;
     private static FieldInfo victim;
     private static FieldInfo victimBody;
     private static FieldInfo victimMaster;
@@ -71,12 +71,12 @@ internal static class HexOfResurrection
 
     internal static void Install()
     {
-        System.Type eventType = AccessTools.TypeByName("RoR2.GlobalEventManager");
-        System.Type reportType = AccessTools.TypeByName("RoR2.DamageReport");
-        System.Type healthType = AccessTools.TypeByName("RoR2.HealthComponent");
-        System.Type bodyType = AccessTools.TypeByName("RoR2.CharacterBody");
-        System.Type groupType = AccessTools.TypeByName("RoR2.BossGroup");
-        System.Type teleporterType = AccessTools.TypeByName("RoR2.TeleporterInteraction");
+        Type eventType = AccessTools.TypeByName("RoR2.GlobalEventManager");
+        Type reportType = AccessTools.TypeByName("RoR2.DamageReport");
+        Type healthType = AccessTools.TypeByName("RoR2.HealthComponent");
+        Type bodyType = AccessTools.TypeByName("RoR2.CharacterBody");
+        Type groupType = AccessTools.TypeByName("RoR2.BossGroup");
+        Type teleporterType = AccessTools.TypeByName("RoR2.TeleporterInteraction");
         encounterType = AccessTools.TypeByName("RoR2.ScriptedCombatEncounter");
         deathRewardsType = AccessTools.TypeByName("RoR2.DeathRewards");
         victim = AccessTools.Field(reportType, "victim");
@@ -104,7 +104,7 @@ internal static class HexOfResurrection
         forceSpawn = AccessTools.Method(encounterType, "ForceSpawn", new[] { typeof(int) });
         getBody = AccessTools.Method(AccessTools.TypeByName("RoR2.CharacterMaster"), "GetBody");
         getBodyHealth = AccessTools.Property(bodyType, "healthComponent");
-        System.Type resources = AccessTools.TypeByName("RoR2.LegacyResourcesAPI") ??
+        Type resources = AccessTools.TypeByName("RoR2.LegacyResourcesAPI") ??
             AccessTools.TypeByName("LegacyResourcesAPI");
         loadReviveEffect = resources?.GetMethods().FirstOrDefault(method =>
             method.Name == "Load" && method.IsGenericMethodDefinition && method.GetGenericArguments().Length == 1 &&
@@ -129,7 +129,7 @@ internal static class HexOfResurrection
             "EntityStates.MeridianEvent.FSBFPhaseBaseState"
         })
         {
-            System.Type phaseType = AccessTools.TypeByName(typeName);
+            Type phaseType = AccessTools.TypeByName(typeName);
             if (phaseType != null && AccessTools.Field(phaseType, "phaseBossGroup") != null)
             {
                 harmony.Patch(AccessTools.DeclaredMethod(phaseType, "OnEnter"), postfix: Patch(nameof(RegisterPhase)));
@@ -171,11 +171,11 @@ internal static class HexOfResurrection
             Component body = getBody.Invoke(__0, null) as Component;
             if (body != null && body)
             {
-                Component body_health = getBodyHealth.GetValue(body) as Component;
-                if (body_health != null && body_health)
+                Component bodyHealth = getBodyHealth.GetValue(body) as Component;
+                if (bodyHealth != null && bodyHealth)
                 {
-                    RestoreFullHealth(body_health);
-                    Revived.Remove(body_health);
+                    RestoreFullHealth(bodyHealth);
+                    Revived.Remove(bodyHealth);
                     return;
                 }
             }
@@ -236,9 +236,9 @@ internal static class HexOfResurrection
         // Revive chance grows with stacks: 1 stack gives 0.4, 2 give 0.52, 3 give 0.616,
         // approaching 1. Major bosses use a flat 0.2, and teleporter boss-group members use half.
         double chance = 1.0 - 0.6 * Math.Pow(0.8, stacks - 1);
-        bool teamGroup = Contains(finalGroup, master) || body.name.StartsWith("SuperRoboBallBoss",
+        bool miniboss = Contains(finalGroup, master) || body.name.StartsWith("SuperRoboBallBoss",
             StringComparison.Ordinal);
-        if (UnityEngine.Random.value >= (majorBoss ? 0.2 : teamGroup ? chance * 0.5 : chance))
+        if (UnityEngine.Random.value >= (majorBoss ? 0.2 : miniboss ? chance * 0.5 : chance))
         {
             return;
         }
@@ -273,7 +273,7 @@ internal static class HexOfResurrection
         {
             awardDeath.Invoke(rewards, new[] { __0 });
         }
-        Component awardGroup = phaseGroup ? phaseGroup : teamGroup && Contains(finalGroup, master) ? finalGroup : null;
+        Component awardGroup = phaseGroup ? phaseGroup : miniboss && Contains(finalGroup, master) ? finalGroup : null;
         if (awardGroup)
         {
             awardBoss.Invoke(awardGroup, new[] { master, __0 });
@@ -316,10 +316,10 @@ internal static class HexOfResurrection
     {
         if (group && master)
         {
-            Component live_squad = squad.GetValue(group) as Component;
-            if (live_squad != null && live_squad)
+            Component liveSquad = squad.GetValue(group) as Component;
+            if (liveSquad != null && liveSquad)
             {
-                return (bool)containsMember.Invoke(live_squad, new[] { master });
+                return (bool)containsMember.Invoke(liveSquad, new[] { master });
             }
         }
         return false;

@@ -11,12 +11,12 @@ using UnityEngine.SceneManagement;
 // major catastrophe for the next normal stage's teleporter.
 internal static class TrialDescent
 {
+    internal const int SpawnAfterClear = 3;
+
     /// <summary>
     /// Read-only while SpawnShrine has DoSpawn in progress. The finally block clears it even when
     /// the spawn throws.
     /// </summary>
-    internal const int SpawnAfterClear = 3;
-
     [ThreadStatic] internal static bool SpawningShrine;
     static ManualLogSource log;
     static Type shrineType, trialType, placementType;
@@ -307,9 +307,8 @@ internal static class TrialDescent
     static void ArmDescent(Component __instance)
     {
         object run = runInstance.GetValue(null, null);
-        object shrine;
         if (run == null || !(bool)serverActive.GetValue(null, null) ||
-            !Shrines.TryGetValue(__instance, out shrine)) return;
+            !Shrines.TryGetValue(__instance, out _)) return;
         Runs.GetValue(run, _ => new Pending()).Armed = true;
         log.LogInfo("Winnowing Shrine of Descent armed for the next normal stage.");
     }

@@ -117,7 +117,7 @@ internal static class TrialHexRewards
             // The clear number is also the point total: clear 4 gives every player 4 points.
             int clear = ++progress.Clears;
             WinnowingTimer.PublishProgress();
-            if (clear == 3) TrialDescent.SpawnShrine(__instance, clear);
+            if (clear == TrialDescent.SpawnAfterClear) TrialDescent.SpawnShrine(__instance, clear);
             if (clear == 5) ReincarnationTrade.DropTrialReward(__instance);
 
             // Group Hexes by rarity; each rarity costs the matching Hex points.
@@ -129,9 +129,8 @@ internal static class TrialHexRewards
 
             // One trial RNG draws for all players in turn, so the picks depend on player order.
             object rng = trialRandom.GetValue(__instance);
-            int players = 0;
-            // Qualified because the local counter shadows the field of the same name.
-            foreach (object entry in ((IEnumerable)TrialHexRewards.players.GetValue(null)))
+            int rewarded = 0;
+            foreach (object entry in ((IEnumerable)players.GetValue(null)))
             {
                 if (!(bool)connected.GetValue(entry)) continue;
                 var owner = master.GetValue(entry) as Component;
@@ -139,10 +138,10 @@ internal static class TrialHexRewards
                 var ownerInventory = inventory.GetValue(owner) as Component;
                 if (!ownerInventory) continue;
                 GrantHexes(__instance, owner, ownerInventory, rng, clear);
-                players++;
+                rewarded++;
             }
             log.LogInfo($"Winnowing clear {clear}: awarded {clear} Hex points to each of " +
-                $"{players} players.");
+                $"{rewarded} players.");
         }
         catch (Exception exception)
         {

@@ -188,14 +188,14 @@ static class WinnowingGate
         }
         // Summed in long so large stacks cannot overflow.
         long held=0;int count=0;
-        foreach(object playerMaster in (IEnumerable)players.GetValue(null))
-            if((bool)connected.GetValue(playerMaster))
+        foreach(object player in (IEnumerable)players.GetValue(null))
+            if((bool)connected.GetValue(player))
             {
                 // Every connected player raises the requirement, even one without a master or
                 // inventory, who then adds no points.
                 ++count;
-                Component body=master.GetValue(playerMaster) as Component;
-                Component heldItems=body?inventory.GetValue(body) as Component:null;
+                Component characterMaster=master.GetValue(player) as Component;
+                Component heldItems=characterMaster?inventory.GetValue(characterMaster) as Component:null;
                 if(heldItems)foreach((object index,int points) in scoredHexes)
                     held+=(int)countItem.Invoke(heldItems,new[]{index})*(long)points;
             }
