@@ -108,8 +108,8 @@ internal static class AdditionalHexEffects
     /// </summary>
     private static int Count(object inventory, string name, MethodInfo count)
     {
-        Component player = inventory as Component;
-        if (!(player != null) || !player)
+        Component component = inventory as Component;
+        if (component == null || !component)
             return 0;
         object item;
         if (!Indices.TryGetValue(name, out item))
@@ -132,7 +132,7 @@ internal static class AdditionalHexEffects
         foreach (object player in (IEnumerable)players.GetValue(null))
         {
             Component instance = player as Component;
-            if (!(instance != null) || !instance || !(bool)connected.GetValue(instance))
+            if (instance == null || !instance || !(bool)connected.GetValue(instance))
                 continue;
             Component master = playerMaster.GetValue(instance) as Component;
             if (master != null && master)
@@ -150,9 +150,8 @@ internal static class AdditionalHexEffects
             !(bool)__instance.GetComponent(playerController))
             return;
         int amount = Count(__instance, "WeightedHexEclipse", countPermanent);
-        EclipseState previous;
         // Inventories that never held Eclipse get no table entry.
-        if (amount == 0 && !EclipseCounts.TryGetValue(__instance, out previous))
+        if (amount == 0 && !EclipseCounts.TryGetValue(__instance, out _))
             return;
         EclipseState state = EclipseCounts.GetOrCreateValue(__instance);
         int grant = amount - state.Count;
@@ -227,7 +226,7 @@ internal static class AdditionalHexEffects
             return;
         object tonicIndex = itemIndex.GetValue(tonic);
         int[] stacks = (int[])displayStacks.GetValue(__instance);
-        int slot = global::System.Convert.ToInt32(tonicIndex);
+        int slot = Convert.ToInt32(tonicIndex);
         Array order = (Array)displayOrder.GetValue(__instance);
         int count = (int)displayCount.GetValue(__instance);
         // The tonic entry is appended only if it is absent and the order array has room. The stack

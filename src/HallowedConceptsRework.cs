@@ -59,7 +59,7 @@ public sealed class HallowedConceptsRework : BaseUnityPlugin
             Type random=generatePickup.GetParameters()[0].ParameterType;
             generateDistinct=AccessTools.Method(table,"GenerateDistinctPickupsPreReplacement",new[]{pickupListType,typeof(int),random});
             pickupCount=AccessTools.Method(table,"GetPickupCount");
-            getItemDef=AccessTools.Method(catalogType,"GetItemDef",new[]{AccessTools.TypeByName("RoR2.ItemIndex")});
+            getItemDef=AccessTools.Method(catalogType,"GetItemDef",new[]{itemIndexType});
             // Separate generator seeded with 1, used only to list pools. Reading a pool therefore
             // never advances the random the shrine roll is given.
             pickupIndex=AccessTools.Field(unique,"pickupIndex");itemIndex=AccessTools.Property(pickupIndexType,"itemIndex");normalizedFloat=AccessTools.Property(random,"nextNormalizedFloat");previewRandom=Activator.CreateInstance(random,1UL);

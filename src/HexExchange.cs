@@ -153,7 +153,7 @@ internal static class HexExchange
         return false;
     }
 
-    private static System.Collections.Generic.IEnumerator<float> ExecuteTrade(Component shrine, Component activator)
+    private static IEnumerator<float> ExecuteTrade(Component shrine, Component activator)
     {
         if (!(bool)Get(shrine, "Available")
             || Get(shrine, "stateMachine") is not { } state
@@ -193,9 +193,9 @@ internal static class HexExchange
 
         var rng = Get(run, "treasureRng");
         var next = AccessTools.Property(rng.GetType(), "nextNormalizedFloat");
-        double D() => (float)next.GetValue(rng);
+        double NextRoll() => (float)next.GetValue(rng);
         // Distinct keeps duplicate entries in a drop list from weighting the roll.
-        static object[] Pool(object run, string field) => ((System.Collections.IEnumerable)Get(run, field))
+        static object[] Pool(object run, string field) => ((IEnumerable)Get(run, field))
             .Cast<object>().Distinct().ToArray();
         var pools = PoolFields.Select(field => Pool(run, field)).ToArray();
         var direction = origin.TransformDirection((Vector3)Get(shrine, "dropVelocity"));
@@ -223,7 +223,7 @@ internal static class HexExchange
                         break;
                     }
 
-                    var options = RollOptions(pools, RewardWeights[rarity], D);
+                    var options = RollOptions(pools, RewardWeights[rarity], NextRoll);
                     if (options == null)
                     {
                         log.LogWarning($"Hand of Life could not make three distinct choices for rarity {rarity}.");
@@ -240,7 +240,7 @@ internal static class HexExchange
                     // 4 gives -32°.
                     var angle = sign * ((spent + 1) / 2) * 16f;
                     var velocity = Quaternion.AngleAxis(angle, origin.up) * direction;
-                    var returned = new List<object>(price);
+                    var drained = new List<object>(price);
                     var completed = false;
                     try
                     {
@@ -265,14 +265,14 @@ internal static class HexExchange
                                 throw new System.InvalidOperationException("The inventory did not pay the expected Hex.");
                             }
 
-                            returned.Add(index);
+                            drained.Add(index);
                             createTakenOrb.Invoke(null, new[]
                             {
                                 Get(activatorBody, "corePosition"), shrine.gameObject, index
                             });
                             // The last Hex of a set waits the full orb travel time, so the droplet
                             // appears after its orb arrives.
-                            yield return returned.Count == price ? OrbTravelTime : DrainInterval;
+                            yield return drained.Count == price ? OrbTravelTime : DrainInterval;
                         }
 
                         if (!CanContinue(shrine, activatorBody, inventory, run) || !origin)
@@ -280,7 +280,7 @@ internal static class HexExchange
                             yield break;
                         }
 
-                        if (returned.Count != price)
+                        if (drained.Count != price)
                         {
                             break;
                         }
@@ -293,11 +293,11 @@ internal static class HexExchange
                     {
                         // Runs on yield break, on an exception, or when the enumerator is disposed
                         // mid-set, so every Hex already taken from an unfinished set goes back. A
-                        // Hex whose removal failed the count check was never added to returned, so
+                        // Hex whose removal failed the count check was never added to drained, so
                         // it is not given back.
                         if (!completed && inventory)
                         {
-                            foreach (var index in returned)
+                            foreach (var index in drained)
                             {
                                 giveItem.Invoke(inventory, new object[] { index, 1 });
                             }

@@ -77,7 +77,7 @@ internal static class HexOfDisorientation
                 // Original is only saved on the server, so clients simply drop their state.
                 if (removed.Original is not null)
                     Apply(owner, getBody.Invoke(owner, null) as Component, removed.Original);
-                _ = States.Remove(owner);
+                States.Remove(owner);
             }
             return;
         }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
@@ -26,12 +27,12 @@ internal static class HexOfRegression
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Component, LevelDisplay> Displays =
         new System.Runtime.CompilerServices.ConditionalWeakTable<Component, LevelDisplay>();
 
-    private static System.Reflection.MethodInfo getLevel;
-    private static System.Reflection.PropertyInfo inventory;
-    private static System.Reflection.PropertyInfo text;
-    private static System.Reflection.PropertyInfo richText;
-    private static System.Reflection.FieldInfo source;
-    private static System.Reflection.FieldInfo targetText;
+    private static MethodInfo getLevel;
+    private static PropertyInfo inventory;
+    private static PropertyInfo text;
+    private static PropertyInfo richText;
+    private static FieldInfo source;
+    private static FieldInfo targetText;
 
     internal static void Install()
     {
@@ -53,11 +54,11 @@ internal static class HexOfRegression
             postfix: new HarmonyMethod(typeof(HexOfRegression), nameof(UpdateLevelText)));
     }
 
-    private static System.Collections.Generic.IEnumerable<CodeInstruction> ScaleLevelGrowth(
-        System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> ScaleLevelGrowth(
+        IEnumerable<CodeInstruction> instructions)
     {
         List<CodeInstruction> code = instructions.ToList();
-        System.Reflection.MethodInfo replacement = AccessTools.DeclaredMethod(
+        MethodInfo replacement = AccessTools.DeclaredMethod(
             typeof(HexOfRegression),
             nameof(LevelForStatGrowth));
         int replaced = 0;

@@ -61,13 +61,13 @@ internal static class HexShapePreviews
         if (enabledCount == 0) return;
 
         var harmony = new Harmony("obnozo.weightedhexdrops.shapepreviews");
-        Type content = AccessTools.TypeByName("RoR2.ItemCatalog");
+        Type catalog = AccessTools.TypeByName("RoR2.ItemCatalog");
         Type definition = AccessTools.TypeByName("RoR2.ItemDef");
         Type language = AccessTools.TypeByName("RoR2.Language");
         contentItems = AccessTools.Field(AccessTools.TypeByName("RoR2.ContentManagement.ContentManager"), "_itemDefs");
         itemIndex = AccessTools.Property(definition, "itemIndex");
         harmony.Patch(
-            AccessTools.DeclaredMethod(content, "Init"),
+            AccessTools.DeclaredMethod(catalog, "Init"),
             prefix: new HarmonyMethod(typeof(HexShapePreviews), "Register"),
             postfix: new HarmonyMethod(typeof(HexShapePreviews), "IndexModels")
         );
@@ -138,7 +138,7 @@ internal static class HexShapePreviews
                     continue;
                 }
                 string name = NamePrefix + Names[index];
-                var item = (ScriptableObject)ScriptableObject.CreateInstance(definitionType);
+                var item = ScriptableObject.CreateInstance(definitionType);
                 item.name = name;
                 Set(item, "nameToken", name);
                 Set(item, "pickupToken", name + "Pickup");

@@ -79,7 +79,7 @@ internal static class TrialHexDelivery
         Vector3? rewardOrigin = GetRewardOrigin(trial);
         if (!ready || rewardOrigin == null)
         {
-            give.Invoke(inventory, new[] { item, (object)1 });
+            give.Invoke(inventory, new object[] { item, 1 });
             return;
         }
         Pending.Add(new Reward {
@@ -103,9 +103,8 @@ internal static class TrialHexDelivery
     /// </summary>
     static void OnRewardTreeOpened(object __instance)
     {
-        GameObject tree;
         if (!(bool)serverActive.GetValue(null, null)) return;
-        tree = treeObject.GetValue(__instance) as GameObject;
+        GameObject tree = treeObject.GetValue(__instance) as GameObject;
         if (tree == null || !tree) return;
         openedRewardScene = tree.scene.handle;
     }
