@@ -237,17 +237,17 @@ internal static class ReincarnationHex
         // vertices 0 to 1839, which puts the front pole at 1840 and the back pole at 1841. Each
         // point gets 23 slots of 6 indices: 22 bands of quads plus one slot for the two pole caps.
         int ringSize = Stone.Length * 8;
-        int upper = ringSize * 23;
-        int lower = upper + 1;
-        Vector3[] positions = new Vector3[lower + 1];
+        int frontPole = ringSize * 23;
+        int backPole = frontPole + 1;
+        Vector3[] positions = new Vector3[backPole + 1];
         Vector2[] uv = new Vector2[positions.Length];
         int[] triangles = new int[ringSize * 23 * 6];
         Vector2 center = Vector2.one * 0.5f;
-        const int crown = 11;
+        const int widestRing = 11;
         // The front pole, joined to ring 0 and the dagger side, sits at negative Z.
-        positions[upper] = new Vector3(0f, 0f, -0.32f);
-        positions[lower] = new Vector3(0f, 0f, 0.32f);
-        uv[upper] = uv[lower] = center;
+        positions[frontPole] = new Vector3(0f, 0f, -0.32f);
+        positions[backPole] = new Vector3(0f, 0f, 0.32f);
+        uv[frontPole] = uv[backPole] = center;
         for (int point = 0; point < ringSize; point++)
         {
             int side = point / 8;
@@ -289,10 +289,10 @@ internal static class ReincarnationHex
             // The caps take the slot the skipped last quad of this point would use: (22 * 80 +
             // point) * 6.
             int cap = (bottom + point) * 6;
-            triangles[cap] = upper;
+            triangles[cap] = frontPole;
             triangles[cap + 1] = point;
             triangles[cap + 2] = next;
-            triangles[cap + 3] = lower;
+            triangles[cap + 3] = backPole;
             triangles[cap + 4] = bottom + next;
             triangles[cap + 5] = bottom + point;
         }
@@ -301,25 +301,25 @@ internal static class ReincarnationHex
         mesh.uv = uv;
         List<int> dagger = new List<int>();
         List<int> stone = new List<int>();
-        for (int vertex = 0; vertex < triangles.Length; vertex += 6)
+        for (int slot = 0; slot < triangles.Length; slot += 6)
         {
-            int step = vertex / (ringSize * 6);
+            int band = slot / (ringSize * 6);
             // Band 22 holds the caps. Its first triangle touches the front pole and goes to the
             // dagger side, and its second touches the back pole and goes to the stone side. Bands
             // 0 to 10 lie in front of the widest ring and show the dagger.
-            if (step == 22)
+            if (band == 22)
             {
                 for (int index = 0; index < 3; index++)
                 {
-                    dagger.Add(triangles[vertex + index]);
-                    stone.Add(triangles[vertex + 3 + index]);
+                    dagger.Add(triangles[slot + index]);
+                    stone.Add(triangles[slot + 3 + index]);
                 }
             }
             else
             {
-                List<int> target = step < crown ? dagger : stone;
-                for (int boundary = 0; boundary < 6; boundary++)
-                    target.Add(triangles[vertex + boundary]);
+                List<int> target = band < widestRing ? dagger : stone;
+                for (int offset = 0; offset < 6; offset++)
+                    target.Add(triangles[slot + offset]);
             }
         }
         mesh.subMeshCount = 2;

@@ -271,12 +271,12 @@ internal static class TrialDescent
     static Vector3 PlaceOnGround(Vector3 anchor, Transform gong, bool hasRewardAnchor)
     {
         int layerMask = LayerMask.GetMask("World");
-        Vector3 background = gong
+        Vector3 awayFromGong = gong
             ? Vector3.ProjectOnPlane(anchor - gong.position, Vector3.up)
             : Vector3.right;
-        if (background.sqrMagnitude < 0.25f || background.sqrMagnitude > 30f * 30f)
-            background = gong ? Vector3.ProjectOnPlane(gong.forward, Vector3.up) : Vector3.right;
-        if (background.sqrMagnitude < 0.01f) background = Vector3.right;
+        if (awayFromGong.sqrMagnitude < 0.25f || awayFromGong.sqrMagnitude > 30f * 30f)
+            awayFromGong = gong ? Vector3.ProjectOnPlane(gong.forward, Vector3.up) : Vector3.right;
+        if (awayFromGong.sqrMagnitude < 0.01f) awayFromGong = Vector3.right;
 
         RaycastHit centerHit;
         // Ground must lie between 3 units above and 6 below the anchor. Otherwise the anchor is
@@ -287,7 +287,7 @@ internal static class TrialDescent
         // and 7 otherwise.
         foreach (float angle in new[] { 0f, 45f, -45f, 90f, -90f })
         {
-            Vector3 offset = Quaternion.AngleAxis(angle, Vector3.up) * background.normalized *
+            Vector3 offset = Quaternion.AngleAxis(angle, Vector3.up) * awayFromGong.normalized *
                 (hasRewardAnchor ? 3f : 7f);
             RaycastHit sideHit;
             if (Physics.Raycast(centerHit.point + offset + Vector3.up * 2f, Vector3.down,
